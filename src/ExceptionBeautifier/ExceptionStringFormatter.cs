@@ -61,7 +61,7 @@ namespace SqlPulse.ExceptionBeautifier
                 {
                     result.Append(Indent(1)).AppendLine("Data:");
                     result.Append(Indent(1)).AppendLine("[");
-                    foreach (DictionaryEntry pair in exception.Data)
+                    foreach (DictionaryEntry pair in (IDictionary)info.Data)
                     {
                         result.Append(Indent(2))
                             .Append(pair.Key).Append(": \"")
@@ -137,6 +137,7 @@ namespace SqlPulse.ExceptionBeautifier
                 dynamic info = new ExpandoObject();
                 info.ExceptionType = innerException.GetType();
                 info.ExceptionMessage = innerException.Message;
+                info.Data = innerException.Data;
                 var infoCustomProperties = new ExpandoObject();
                 foreach (var pair in innerException.GetCustomProperties())
                 {

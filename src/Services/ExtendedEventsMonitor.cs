@@ -95,7 +95,7 @@ END
         /// </summary>
         private static readonly Regex StringLiteralRegex = new Regex("N?'([^']|'')*'", RegexOptions.Compiled);
         private static readonly Regex HexLiteralRegex = new Regex("0x[0-9A-Fa-f]+", RegexOptions.Compiled);
-        private static readonly Regex NumberRegex = new Regex(@"(?<![A-Za-z_@#$])-?\d+(\.\d+)?", RegexOptions.Compiled);
+        private static readonly Regex NumberRegex = new Regex(@"(?<![A-Za-z0-9_@#$])-?\d+(\.\d+)?", RegexOptions.Compiled);
         private static readonly Regex WhitespaceRegex = new Regex(@"\s+", RegexOptions.Compiled);
 
         private string _connectionString;
