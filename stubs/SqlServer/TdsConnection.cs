@@ -15,7 +15,7 @@ namespace SqlServerStub
             Login7Packet = 0x10, PreLoginPacket = 0x12;
         private const ushort DoneFinal = 0x00, DoneError = 0x02, DoneCount = 0x10, DoneAttention = 0x20;
         private const ushort SelectCommand = 0xC1;
-        // Latin1_General_CI_AS: LCID 1033, case-insensitive, accent-sensitive.
+        // SQL_Latin1_General_CP1_CI_AS: LCID 1033, case-insensitive, accent-sensitive, sort id 52.
         private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private readonly TdsServer _server;
