@@ -199,9 +199,13 @@ namespace SqlPulse.ViewModels
             }
             catch (OperationCanceledException)
             {
-                // A new test superseded this one, hold any status the newer test will set.
-                TestStatus = string.Empty;
-                TestSuccess = null;
+                // A superseded test leaves the status to the newer test; only a test that is still
+                // current clears it.
+                if (_testCts.Token == token)
+                {
+                    TestStatus = string.Empty;
+                    TestSuccess = null;
+                }
             }
             catch (Exception ex)
             {

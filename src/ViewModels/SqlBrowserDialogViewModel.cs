@@ -74,8 +74,8 @@ namespace SqlPulse.ViewModels
             // Disabled while a scan is running; the flag is read from the field that IsSearching
             // sets.
             RefreshCommand = new RelayCommand(async () => await SearchAsync(), () => !_isSearching);
-            // Only checks for non-blank input; it does not look at IsSearching.
-            SearchSpecificCommand = new RelayCommand(async () => await SearchSpecificAsync(), () => !string.IsNullOrWhiteSpace(SpecificServer));
+            // Needs non-blank input, and is disabled while a scan is running like Refresh.
+            SearchSpecificCommand = new RelayCommand(async () => await SearchSpecificAsync(), () => !_isSearching && !string.IsNullOrWhiteSpace(SpecificServer));
             OkCommand = new RelayCommand(ExecuteOk, () => _selectedInstance != null);
             CancelCommand = new RelayCommand(() => _closeAction?.Invoke());
         }
@@ -174,8 +174,10 @@ namespace SqlPulse.ViewModels
                     if (existing.Add(inst.DisplayName))
                         Instances.Add(inst);
 
-                // found.Count counts every reply row, including ones skipped as duplicates.
-                StatusMessage = found.Count > 0
+                // found.Count counts every reply row, including ones skipped as duplicates. The
+                // fallback row is the only one without an instance name, since SQL Browser names
+                // every instance it reports.
+                StatusMessage = found.Any(i => i.InstanceName.Length > 0)
                     ? $"Found {found.Count} instance(s) on {SpecificServer.Trim()}."
                     : $"No response from {SpecificServer.Trim()} - added as default instance.";
             }
