@@ -338,18 +338,18 @@ namespace SqlPulse.ViewModels
                     var version  = row["Version"]?.ToString()      ?? string.Empty;
                     // Case-sensitive here, while the direct query compares IsClustered ignoring
                     // case.
-                    var clusted  = row["IsClustered"]?.ToString() == "Yes";
+                    var clustered = row["IsClustered"]?.ToString() == "Yes";
                     AddInstance(new SqlServerInstance
                     {
                         ServerName   = server,
                         InstanceName = instance,
                         Version      = version,
-                        IsClustered  = clusted,
+                        IsClustered  = clustered,
                     });
                     // An empty instance name means the default instance, shown as the bare server
                     // name.
                     var name = string.IsNullOrEmpty(instance) ? server : $"{server}\\{instance}";
-                    AddDiag($"Network: found '{name}' v{version}{(clusted ? " [clustered]" : "")}.");
+                    AddDiag($"Network: found '{name}' v{version}{(clustered ? " [clustered]" : "")}.");
                 }
             }
             catch (Exception ex)
